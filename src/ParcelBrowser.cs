@@ -102,9 +102,10 @@ internal sealed class ParcelBrowser
             // false.
             if (!active || !(official ? OfficialAllowed(e.Uri) : Allowed(e.Uri))) { e.Cancel = true; return; }
             // Only the latest navigation's completion may change ready or failed. Completions of
-            // earlier or cancelled navigations are ignored.
+            // earlier or cancelled navigations are ignored from here on, and a failure that one of
+            // them left before this navigation started is cleared here.
             navigation = e.NavigationId;
-            ready = false;
+            ready = false; failed = false;
             if (official) status.Text = OfficialTitle;
         };
         core.NavigationCompleted += delegate(object s, CoreWebView2NavigationCompletedEventArgs e)
